@@ -15,6 +15,8 @@ using Il2CppDinoFracture;
 using Il2CppInterop.Runtime;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 
+[assembly: MelonInfo(typeof(RatioMod.Core), "Ratio 7:3", "0.6.3", "RatioMod")]
+
 namespace RatioMod
 {
     public class Core : MelonMod
