@@ -33,7 +33,6 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
         public T this[int index]
         {
             get { return _items[index]; }
-            set { _items[index] = value; }
         }
 
         public static implicit operator T[](Il2CppArrayBase<T> array)
