@@ -1054,6 +1054,7 @@ namespace RatioMod
             float damage = Mathf.Max(220f, startHealth * 0.6f);
 
             Vector3 away = enemy.transform.position - _camera.position;
+            away.y = 0f;
             if (away.sqrMagnitude < 0.01f)
             {
                 away = _camera.forward;
@@ -1220,6 +1221,7 @@ namespace RatioMod
             float damage = Mathf.Max(220f, startHealth * 0.6f);
 
             Vector3 away = enemy.transform.position - _camera.position;
+            away.y = 0f;
             if (away.sqrMagnitude < 0.01f)
             {
                 away = _camera.forward;
@@ -3180,7 +3182,7 @@ namespace RatioMod
                         }
                         catch (Exception)
                         {
-                            kind = Convert.ChangeType(4, damageType);
+                            kind = Enum.ToObject(damageType, 4);
                         }
                     }
                     general.Invoke(enemy, new object[] { damage * 0.5f, kind, "torso", null });

@@ -81,6 +81,7 @@ namespace RatioMod.Tests
             Assert.Contains("dmg=300", log);
             Assert.Equal(500f - 1.5f * 300f, alpha.health);
             Assert.True(alpha.GetComponent<Rigidbody>().velocity.z > 80f);
+            Assert.True(alpha.GetComponent<Rigidbody>().velocity.y > 25f);
             string[] statuses = log.Replace("\r", "").Split("enemy Alpha");
             Assert.Contains("marker shown", statuses[1]);
             Assert.DoesNotContain("effects 0", statuses[1]);

@@ -155,6 +155,7 @@ namespace RatioMod.Tests
 
             Assert.Contains("[WARNING] 7:3 fracture missing on 'UpperChest'", log);
             Assert.Equal(50f, Host.Enemy("Alpha").health);
+            Assert.True(Host.Enemy("Alpha").GetComponent<Rigidbody>().velocity.y > 25f);
         }
 
         [Fact]
