@@ -614,7 +614,7 @@ namespace RatioMod
 
             // Marker scale grows with distance so it stays readable. It is clamped to 0.7 to 1.6.
             // Example: 3 m gives 0.39, clamped to 0.7. 10 m gives 1.3.
-            float scale = Mathf.Clamp(away.magnitude * 0.13f, 0.7f, 1.6f);
+            float scale = Mathf.Clamp(away.magnitude * MarkerWidthFactor, MarkerWidthMin, MarkerWidthMax);
             // Offset toward the camera so the marker is not buried in the body. Example: scale 1.3
             // gives 0.12 + 0.052 = 0.172 m.
             Vector3 markerPosition = weakPoint + away.normalized * (0.12f + scale * 0.04f);
