@@ -636,7 +636,7 @@ namespace RatioMod
                 _markerAppearStart = now;
             }
 
-            float pulse = 1f + Mathf.Sin(now * 6f) * BfEndOrbSize + Mathf.Sin(now * 13f) * BfMidWidthEnd;
+            float pulse = 1f + Mathf.Sin(now * 6f) * 0.015f + Mathf.Sin(now * 13f) * 0.004f;
             float finalScale = scale * pulse;
             _markerTransform.localScale = new Vector3(finalScale, finalScale, 1f);
 
@@ -733,7 +733,7 @@ namespace RatioMod
             float lineScale = Mathf.Lerp(0.035f, 1f, lineProgress);
             if (_markerLineCore != null)
             {
-                _markerLineCore.localScale = new Vector3(BfTotalDuration * lineScale, MarkerLineCoreHeight, 1f);
+                _markerLineCore.localScale = new Vector3(0.98f * lineScale, MarkerLineCoreHeight, 1f);
             }
             if (_markerLineOutline != null)
             {
@@ -764,7 +764,7 @@ namespace RatioMod
             if (_markerFlash != null && _markerFlashRenderer != null)
             {
                 float flashProgress = Mathf.Clamp01(elapsed / MarkerLineGrowTime);
-                float flashScale = MarkerRingGrowTime + EaseOutCubic(flashProgress) * 0.9f;
+                float flashScale = 0.2f + EaseOutCubic(flashProgress) * 0.9f;
                 _markerFlash.localScale = new Vector3(flashScale, flashScale, 1f);
                 // The appear flash starts at 45% alpha and falls off quadratically to 0 over 0.18
                 // s.
@@ -987,7 +987,7 @@ namespace RatioMod
             {
                 Held = held,
                 Colliders = colliders,
-                NextRefresh = now + TargetCacheRefresh
+                NextRefresh = now + 2f
             };
             return colliders;
         }
@@ -1045,7 +1045,7 @@ namespace RatioMod
             }
 
             _lastCrit[enemy] = now;
-            _nextHitAllowed = now + MarkerDetachHoldTime;
+            _nextHitAllowed = now + 0.12f;
 
             float startHealth = enemy.StickStartHealth;
             // At least 220, or 60% of the starting health when that is larger. Example: 500 start
@@ -1086,7 +1086,7 @@ namespace RatioMod
             }
 
             _lastCrit[enemy] = now;
-            _nextHitAllowed = now + MarkerDetachHoldTime;
+            _nextHitAllowed = now + 0.12f;
             // Played before the slicer lookup, so the sound is heard on the fallback damage path
             // too.
             RatioSound.Play(FractureSoundKey);
@@ -1501,7 +1501,7 @@ namespace RatioMod
             _markerTicks.Clear();
 
             _markerLineOutline = CreateMarkerQuad(rootTransform, "LineOutline", _markerBlackMat, 0f, 0f, 0.001f, 1f, MarkerLineOutlineHeight).transform;
-            _markerLineCore = CreateMarkerQuad(rootTransform, "LineCore", _markerWhiteMat, 0f, 0f, 0.007f, BfTotalDuration,
+            _markerLineCore = CreateMarkerQuad(rootTransform, "LineCore", _markerWhiteMat, 0f, 0f, 0.007f, 0.98f,
                 MarkerLineCoreHeight).transform;
 
             float[] ticks = new float[] { -0.5f, -0.4f, -0.3f, -0.2f, -0.1f, 0f, 0.1f, 0.3f, 0.4f, 0.5f };
@@ -1526,14 +1526,13 @@ namespace RatioMod
 
             GameObject ring = new GameObject("Ring");
             ring.transform.SetParent(rootTransform, false);
-            ring.transform.localPosition = new Vector3(MarkerRingGrowTime, 0f, 0f);
+            ring.transform.localPosition = new Vector3(0.2f, 0f, 0f);
             CreateMarkerMeshObject(ring.transform, "Outline", _markerRingOutlineMesh, _markerBlackMat, 0.001f);
             CreateMarkerMeshObject(ring.transform, "Core", _markerRingMesh, _markerWhiteMat, 0.005f);
-            CreateMarkerQuad(ring.transform, "CrossV", _markerRedMat, 0f, 0f, 0.008f, BfMidWidthEnd, 0.17f);
-            CreateMarkerQuad(ring.transform, "CrossH", _markerRedMat, 0f, 0f, 0.008f, 0.145f, BfMidWidthEnd);
+            CreateMarkerQuad(ring.transform, "CrossV", _markerRedMat, 0f, 0f, 0.008f, 0.004f, 0.17f);
+            CreateMarkerQuad(ring.transform, "CrossH", _markerRedMat, 0f, 0f, 0.008f, 0.145f, 0.004f);
 
-            GameObject flash = CreateMarkerQuad(rootTransform, "AppearFlash", _markerFlashMat, 0f, 0f, 0.012f,
-                MarkerRingGrowTime, MarkerRingGrowTime);
+            GameObject flash = CreateMarkerQuad(rootTransform, "AppearFlash", _markerFlashMat, 0f, 0f, 0.012f, 0.2f, 0.2f);
 
             // The root stays inactive until UpdateMarker has positioned it, so it is never drawn
             // at the world origin.
@@ -2188,7 +2187,7 @@ namespace RatioMod
                 float t = Mathf.Clamp01(elapsed / duration);
                 // The flash quad grows and fades in 0.12 s. The ring and the light last 0.32 s,
                 // the light dimming from intensity 7 to 0.
-                float quadT = Mathf.Clamp01(elapsed / MarkerDetachHoldTime);
+                float quadT = Mathf.Clamp01(elapsed / 0.12f);
                 float quadScale = Mathf.Lerp(0.15f, 1.5f, EaseOutCubic(quadT));
                 float ringScale = Mathf.Lerp(1f, 12f, EaseOutCubic(t));
                 quad.transform.localScale = new Vector3(quadScale, quadScale, 1f);
