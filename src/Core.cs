@@ -156,7 +156,7 @@ namespace RatioMod
         private Collider _weakCollider;
         private string _weakName;
         private bool _ratioActive;
-        private bool _bHeld;
+        private bool _buttonHeld;
         private float _nextScan;
         private float _nextTargetScan;
         private float _nextHitAllowed;
@@ -189,7 +189,7 @@ namespace RatioMod
             _nextScan = 0f;
             _nextTargetScan = 0f;
             _markerFailed = false;
-            _bHeld = false;
+            _buttonHeld = false;
             _rig = null;
             _inputBoundLogged = false;
             _nextInputWarn = 0f;
@@ -420,12 +420,12 @@ namespace RatioMod
             bool pressed = ReadRatioButton();
             // Toggles only on the press edge. Holding the button does not flip the mode every
             // frame.
-            if (pressed && !_bHeld)
+            if (pressed && !_buttonHeld)
             {
                 ToggleRatio();
             }
 
-            _bHeld = pressed;
+            _buttonHeld = pressed;
         }
 
         private bool ReadRatioButton()
@@ -3272,7 +3272,7 @@ namespace RatioMod
             _inputBoundLogged = false;
             _nextInputWarn = 0f;
             _ratioActive = false;
-            _bHeld = false;
+            _buttonHeld = false;
             _nextHitAllowed = 0f;
             ClearWeakPoint();
             _lastCrit.Clear();
